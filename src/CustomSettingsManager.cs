@@ -177,6 +177,7 @@ namespace UpdateService
                 Thread.Sleep(3000);
 
                 client.Disconnect();
+                return true;
             }
             catch (Exception exception)
             {

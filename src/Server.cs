@@ -134,7 +134,11 @@ namespace UpdateService
                 {
                     byte[] removalBytes = Encoding.ASCII.GetBytes(Dns.GetHostEntry("localhost").HostName + ":REMOVE");
                     IPEndPoint iepRem = new IPEndPoint(a, Convert.ToInt32(ConfigurationManager.AppSettings.Get("BroadCastResponsePort")));
-                    udpClient.Send(removalBytes, removalBytes.Length, iepRem);
+                    // Abort has closed udpClient to end the wait for requests
+                    using (UdpClient removalClient = new UdpClient())
+                    {
+                        removalClient.Send(removalBytes, removalBytes.Length, iepRem);
+                    }
                 }
                 udpClient.Close();
             }

@@ -192,6 +192,38 @@ namespace UpdateService
         }
 
 		/// <summary>
+		/// Changes the wireless channel about 2 s later; with a fallback channel, returns to it after
+		/// fallbackTimeoutMs unless ConfirmChannelChange arrives first
+		/// </summary>
+		public void SetChannel(uint channel, uint fallbackChannel, double fallbackTimeoutMs)
+		{
+			changeChannelState.channelEvent(ChangeChannelState.ChannelEvent.SetChannel, channel, fallbackChannel, fallbackTimeoutMs);
+		}
+
+		public void ConfirmChannelChange(uint channel)
+		{
+			changeChannelState.channelEvent(ChangeChannelState.ChannelEvent.ConfirmChannelChange, channel);
+		}
+
+		public void CycleChannels(uint[] channels, double intervalMs)
+		{
+			changeChannelState.channelEvent(ChangeChannelState.ChannelEvent.CycleChannels, channels, intervalMs);
+		}
+
+		public void CancelChannelChange()
+		{
+			changeChannelState.channelEvent(ChangeChannelState.ChannelEvent.Cancel);
+		}
+
+		/// <summary>
+		/// The current wireless channel; null while a change is under way
+		/// </summary>
+		public uint? GetCurrentChannel()
+		{
+			return changeChannelState.CurrentChannel;
+		}
+
+		/// <summary>
 		/// Obtaines the serial number of the Simulator
 		/// </summary>
 		/// <returns></returns>

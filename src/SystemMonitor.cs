@@ -91,7 +91,7 @@ namespace UpdateService
             while (!_ShouldStop && AcceptedSocket.Connected)
             {
                 noOfBytes = AcceptedSocket.Receive(m);//blocking until shutdown arrives
-                if (noOfBytes == -1)
+                if (noOfBytes == 0)
                 {
                     NotifyPropertyChanged("AbortedConnection");
                     return false;

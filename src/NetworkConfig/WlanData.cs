@@ -57,6 +57,41 @@ namespace NetworkConfig
         }
 
         ///
+        /// WLAN_AVAILABLE_NETWORK structure.
+        ///
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct WlanAvailableNetwork
+        {
+            ///
+            /// WCHAR[256], empty when no profile is stored for the network.
+            ///
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            public String profileName;
+
+            /// DOT11_SSID: the length in bytes, then UCHAR[32].
+            public uint ssidLength;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            public byte[] ssid;
+
+            public uint bssType;
+            public uint numberOfBssids;
+            public bool networkConnectable;
+            public uint notConnectableReason;
+            public uint numberOfPhyTypes;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+            public uint[] phyTypes;
+            public bool morePhyTypes;
+
+            /// 0 to 100.
+            public uint signalQuality;
+            public bool securityEnabled;
+            public uint defaultAuthAlgorithm;
+            public uint defaultCipherAlgorithm;
+            public uint flags;
+            public uint reserved;
+        }
+
+        ///
         /// Frees memory.
         ///
         /// Pointer to the memory to free.
@@ -93,6 +128,9 @@ namespace NetworkConfig
 
         [DllImport("wlanapi.dll", SetLastError = true, CallingConvention = CallingConvention.Winapi)]
         private static extern int WlanDeleteProfile([In] IntPtr hClientHandle, [In, MarshalAs(UnmanagedType.LPStruct)] Guid interfaceGuid, [In, MarshalAs(UnmanagedType.LPWStr)] String strProfileName, [In] IntPtr pReserved);
+
+        [DllImport("wlanapi.dll", SetLastError = true, CallingConvention = CallingConvention.Winapi)]
+        private static extern int WlanSetProfileEapXmlUserData([In] IntPtr hClientHandle, [In, MarshalAs(UnmanagedType.LPStruct)] Guid interfaceGuid, [In, MarshalAs(UnmanagedType.LPWStr)] String strProfileName, [In] uint dwFlags, [In, MarshalAs(UnmanagedType.LPWStr)] String strEapXmlUserData, [In] IntPtr pReserved);
 
         [DllImport("wlanapi.dll")]
         private static extern int WlanGetProfileList([In] IntPtr clientHandle, [In, MarshalAs(UnmanagedType.LPStruct)] Guid interfaceGuid, [In] IntPtr pReserved, out IntPtr profileList);
@@ -263,7 +301,7 @@ namespace NetworkConfig
         /// <summary>
         /// A return value of 1 passes without an exception, as does 0; only values above 1 throw.
         /// </summary>
-        private static void checkReturnCode(ManagementBaseObject outParams, string msg)
+        internal static void checkReturnCode(ManagementBaseObject outParams, string msg)
         {
             uint returnValue = (uint)outParams["returnValue"];
             if (returnValue == 0) return;
@@ -336,6 +374,89 @@ namespace NetworkConfig
             }
 
             return profiles.ToArray();
+        }
+
+        /// <summary>
+        /// Asks the interface to scan for networks; GetAvailableNetworksFromHardware reads what it
+        /// found.
+        /// </summary>
+        public static void ScanFromHardware(Guid wlanGuid)
+        {
+            uint negotiatedVersion;
+            IntPtr clientHandle = IntPtr.Zero;
+            checkReturnCode(WlanOpenHandle(1, IntPtr.Zero, out negotiatedVersion, out clientHandle), "Could not get handle to NativeWIFI");
+
+            // WlanScan takes the interface guid by pointer.
+            IntPtr guidPointer = Marshal.AllocHGlobal(Marshal.SizeOf(wlanGuid));
+            try
+            {
+                Marshal.StructureToPtr(wlanGuid, guidPointer, false);
+                checkReturnCode(WlanScan(clientHandle, guidPointer, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero), "Failed to scan for WLAN networks");
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(guidPointer);
+                WlanCloseHandle(clientHandle, IntPtr.Zero);
+            }
+        }
+
+        /// <summary>
+        /// Reads the networks that the last scan of the interface found, and always frees the list
+        /// and closes the handle.
+        /// </summary>
+        public static WlanAvailableNetwork[] GetAvailableNetworksFromHardware(Guid wlanGuid)
+        {
+            uint negotiatedVersion;
+            IntPtr clientHandle = IntPtr.Zero;
+            checkReturnCode(WlanOpenHandle(1, IntPtr.Zero, out negotiatedVersion, out clientHandle), "Could not get handle to NativeWIFI");
+
+            IntPtr guidPointer = Marshal.AllocHGlobal(Marshal.SizeOf(wlanGuid));
+            IntPtr networkList = IntPtr.Zero;
+            try
+            {
+                Marshal.StructureToPtr(wlanGuid, guidPointer, false);
+                checkReturnCode(WlanGetAvailableNetworkList(clientHandle, guidPointer, 0, IntPtr.Zero, out networkList), "Failed to get list of WLAN networks");
+
+                // WLAN_AVAILABLE_NETWORK_LIST starts with the same count and index as
+                // WLAN_PROFILE_INFO_LIST; its entries follow the header directly.
+                WlanProfileInfoListHeader header = (WlanProfileInfoListHeader)Marshal.PtrToStructure(networkList,
+                                typeof(WlanProfileInfoListHeader));
+
+                WlanAvailableNetwork[] networks = new WlanAvailableNetwork[header.numberOfItems];
+                Int64 offset = networkList.ToInt64() + Marshal.SizeOf(header);
+
+                for (int i = 0; i < header.numberOfItems; i++)
+                {
+                    networks[i] = (WlanAvailableNetwork)Marshal.PtrToStructure(new IntPtr(offset), typeof(WlanAvailableNetwork));
+                    offset += Marshal.SizeOf(networks[i]);
+                }
+                return networks;
+            }
+            finally
+            {
+                WlanFreeMemory(networkList);  // Free memory
+                Marshal.FreeHGlobal(guidPointer);
+                WlanCloseHandle(clientHandle, IntPtr.Zero);
+            }
+        }
+
+        /// <summary>
+        /// Sets the EAP user data of a profile stored on the interface; throws when it fails.
+        /// </summary>
+        public static void SetProfileEapXmlUserData(Guid wlanGuid, string profileName, string eapXmlUserData)
+        {
+            uint negotiatedVersion;
+            IntPtr clientHandle = IntPtr.Zero;
+            checkReturnCode(WlanOpenHandle(1, IntPtr.Zero, out negotiatedVersion, out clientHandle), "Could not get handle to NativeWIFI");
+
+            try
+            {
+                checkReturnCode(WlanSetProfileEapXmlUserData(clientHandle, wlanGuid, profileName, 0, eapXmlUserData, IntPtr.Zero), "Failed to set EAP user data");
+            }
+            finally
+            {
+                WlanCloseHandle(clientHandle, IntPtr.Zero);
+            }
         }
 
         /// <summary>
