@@ -82,8 +82,12 @@ namespace UpdateService.Tests
         [Fact]
         public void MonitorStartsAndRestartsTheServer()
         {
-            // After each start the monitor waits for this one before it plays its sound
-            Process.Start(Path.Combine(TestHost.Stubs, "bin", "VoiceConferenceApplication"));
+            // After each start the monitor waits for this one before it plays its sound. Its
+            // heartbeats go elsewhere: the monitor takes one a second, and a second sender's would
+            // queue up ahead of ri_app's.
+            ProcessStartInfo voiceConference = new ProcessStartInfo(Path.Combine(TestHost.Stubs, "bin", "VoiceConferenceApplication")) { UseShellExecute = false };
+            voiceConference.EnvironmentVariables["HEARTBEAT_PORT"] = "9";
+            Process.Start(voiceConference);
             SystemMonitor monitor = new SystemMonitor();
             List<string> events = TestHost.Events(monitor);
             Thread thread = StartMonitor(monitor);
@@ -92,13 +96,14 @@ namespace UpdateService.Tests
                 Assert.True(TestHost.WaitUntil(() => TestHost.Said(events, "SAPSServerDownStart"), 30));
                 Process server = Process.GetProcessesByName("ri_app").Single();
 
-                // its heartbeats keep the monitor from acting, past KillTimeoutSeconds
-                Thread.Sleep(6000);
+                // past the 20 s that the monitor gives a start and KillTimeoutSeconds, its
+                // heartbeats keep the monitor from acting
+                Thread.Sleep(28000);
                 Assert.Equal(server.Id, Process.GetProcessesByName("ri_app").Single().Id);
                 Assert.False(TestHost.Said(events, "SAPSServerDownRestart"));
 
                 server.Kill();
-                Assert.True(TestHost.WaitUntil(() => TestHost.Said(events, "SAPSServerDownRestart"), 30));
+                Assert.True(TestHost.WaitUntil(() => TestHost.Said(events, "SAPSServerDownRestart"), 15));
                 Assert.Single(Process.GetProcessesByName("ri_app"));
             }
             finally

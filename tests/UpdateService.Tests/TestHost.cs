@@ -28,6 +28,7 @@ namespace UpdateService.Tests
         static TestHost()
         {
             Log.Initialize("tests", Path.GetDirectoryName(LogFile));
+            File.Delete(LogFile);
             // The service's program becomes the entry assembly, as in the service process, where
             // SystemMonitor and LogCollectorManager find their files. Without -cl its Main only
             // hands the service to ServiceBase.Run, which returns here.
