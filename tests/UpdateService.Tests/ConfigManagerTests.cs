@@ -10,13 +10,6 @@ namespace UpdateService.Tests
 {
     public class ConfigManagerTests
     {
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         static void Run(string file, string arguments)
         {
             using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }))
@@ -45,7 +38,7 @@ namespace UpdateService.Tests
         public void DiskThatArrivesReachesTheLogCollectorOnce()
         {
             new NetworkConfig.ConfigManager();
-            string image = Path.Combine(NewFolder(), "disk.img"), mount = NewFolder();
+            string image = Path.Combine(TestHost.NewFolder(), "disk.img"), mount = TestHost.NewFolder();
             using (FileStream disk = File.Create(image))
             {
                 disk.SetLength(2 << 20);
@@ -69,7 +62,7 @@ namespace UpdateService.Tests
         [Fact]
         public void LogCollectorCopiesIncidentReportsToTheDisk()
         {
-            string drive = NewFolder() + "/";
+            string drive = TestHost.NewFolder() + "/";
             // Under Mono the paths keep the backslashes that the code writes
             string script = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\report\\incidentReporter.vbs";
             string reports = ZippedReportsFolder();

@@ -14,17 +14,10 @@ namespace UpdateService.Tests
     {
         static readonly string Program = Path.Combine(TestHost.BaseFolder, "UpdateService.exe");
 
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void StartCommandRunsMainIntoOnStart()
         {
-            string scratch = NewFolder(), logs = Path.Combine(TestHost.BaseFolder, "logs");
+            string scratch = TestHost.NewFolder(), logs = Path.Combine(TestHost.BaseFolder, "logs");
             if (Directory.Exists(Path.Combine(logs, "EventLogs")))
             {
                 Directory.Delete(Path.Combine(logs, "EventLogs"), true);
@@ -56,7 +49,7 @@ namespace UpdateService.Tests
         public void MainReturnsWhenTheRegistryHoldsNoWindowsVersion()
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", Program + " -cl") { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = NewFolder();
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = TestHost.NewFolder();
             using (Process service = Process.Start(psi))
             {
                 string output = service.StandardOutput.ReadToEnd();
@@ -93,7 +86,7 @@ namespace UpdateService.Tests
             Assert.Equal(Path.Combine(TestHost.BaseFolder, "logs"), folders.LogFolder);
             Assert.Equal(Path.Combine(TestHost.BaseFolder, "config"), folders.ConfigFolder);
 
-            string file = Path.Combine(NewFolder(), "unit.config");
+            string file = Path.Combine(TestHost.NewFolder(), "unit.config");
             File.WriteAllText(file, "<configuration><appSettings><add key=\"LogFolder\" value=\"/var/unit/logs\" />"
                 + "<add key=\"ConfigFolder\" value=\"settings\" /></appSettings></configuration>");
             folders = new ConfigStore(file, "/opt/unit").Build<IBaseFolders>();

@@ -40,6 +40,13 @@ namespace UpdateService.Tests
             Remote = (ServerObject)Activator.GetObject(typeof(ServerObject), "tcp://127.0.0.1:" + Port("RemotingTCPChannelPort") + "/UpdateService");
         }
 
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
         public static int Port(string setting)
         {
             return int.Parse(ConfigurationManager.AppSettings.Get(setting));
