@@ -87,9 +87,9 @@ namespace UpdateService
 
             foreach (string arg in args)
             {
-                if (arg.ToLower().StartsWith("lang="))
+                if (arg.ToLower().TrimStart('-').StartsWith("lang="))
                 {
-                    language = arg.Substring(5);
+                    language = arg.TrimStart('-').Substring(5);
                     break;
                 }
             }

@@ -63,8 +63,8 @@ namespace UpdateService
             }
             catch (Exception e)
             {
-                NotifyPropertyChanged("RemotingErrorOccurred");
                 m_LastError = e.Message;
+                NotifyPropertyChanged("RemotingErrorOccurred");
 
             }
         }

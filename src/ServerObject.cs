@@ -135,7 +135,7 @@ namespace UpdateService
 			try {
 
 				Microsoft.Win32.RegistryKey sSub = 
-					Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SimSW SAPS SOM install", Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
+					Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SimSW SAPS SOM install");
 				using (sSub)
 					version = sSub.GetValue("DisplayVersion").ToString();
 			} catch {
@@ -176,9 +176,14 @@ namespace UpdateService
 			p.StartInfo = psi;
 			p.Start();
 
-            Service1.WriteEventLog("Remote access password set", EventLogEntryType.Information);
+			bool passwordSet;
+			using (p)
+				passwordSet = p.WaitForExit(5000) && p.ExitCode == 0;
 
-			return p.WaitForExit(5000);
+			if (passwordSet)
+				Service1.WriteEventLog("Remote access password set", EventLogEntryType.Information);
+
+			return passwordSet;
 		}
 
 		public bool PlaySound(string path)

@@ -60,7 +60,6 @@ namespace UpdateService
 			}
 			catch { }
 
-			Lleap.Simulator.Update.Common.Log.Initialize("SimSWUS", baseFolder);
 			// Ensure folder structure of persistent windows log, and make sure Windows log files aren't placed in unlimited c: drive
 			try
 			{
@@ -77,7 +76,7 @@ namespace UpdateService
 					{
 						if (!File.Exists(Path.Combine(eventLogRootFolder, val + ".evtx")))
 						{
-							Process.Start("cmd.exe", "/C wevtutil sl " + val + " /lfn:" + Path.Combine(eventLogRootFolder, val + ".evtx")).WaitForExit(3000);
+							Process.Start("cmd.exe", "/C wevtutil sl " + val + " /lfn:\"" + Path.Combine(eventLogRootFolder, val + ".evtx") + "\"").WaitForExit(3000);
 						}
 					}
 					catch (Exception e)
@@ -101,6 +100,7 @@ namespace UpdateService
 						StartedFromInstallation = true;
 						WriteEventLog("Service started from installation", EventLogEntryType.Information);
 					}
+					sw?.Close();
 				}
 				catch(Exception e)
 				{
@@ -131,6 +131,11 @@ namespace UpdateService
 					Lleap.Simulator.Update.Common.Log.Info("Found installed LLEAPSimulatorUpdateService. Wait for being allowed to start.");
 					while(true)
 					{
+						// Keep the service control manager waiting for the start; a pass that restarts the
+						// other service takes up to 90 s. Started from the command line, args is null.
+						if(args != null)
+							RequestAdditionalTime(120000);
+
 						if(SystemMonitor.CheckForRebootCommands())
 						{
 							break;
@@ -146,17 +151,19 @@ namespace UpdateService
 						}
 
 						try{
-							string result = Registry.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G").GetValue("LLEAPSimulatorUpdateServiceStatus","").ToString();
+							string result;
+							using (RegistryKey statusKey = Registry.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G"))
+								result = statusKey.GetValue("LLEAPSimulatorUpdateServiceStatus","").ToString();
 							if(result.Equals("idle",StringComparison.InvariantCultureIgnoreCase))
 							{
 								Lleap.Simulator.Update.Common.Log.Info("LLEAPSimulatorUpdateService is idle, so we are allowed to continue");
 								break;
 							}
-							Thread.Sleep(500);
 						}
 						catch(Exception e) {
 							Lleap.Simulator.Update.Common.Log.Error(e.ToString());
 						}
+						Thread.Sleep(500);
 					}
 				}
 				//Waiting done
@@ -255,12 +262,12 @@ namespace UpdateService
 
 			if (ConfigurationManager.AppSettings.Get("CloseSAPSServerOnExit").Equals("true"))
 			{
-				m_SysMon.KillServersRunning("ri_app");
+				m_SysMon?.KillServersRunning("ri_app");
 			}
 
 			if (ConfigurationManager.AppSettings.Get("CloseVoiceConfAppOnExit").Equals("true"))
 			{
-				m_SysMon.KillServersRunning("VoiceConferenceApplication");
+				m_SysMon?.KillServersRunning("VoiceConferenceApplication");
 			}
 			//give m_SysMonThread a little chance to close
 			Thread.Sleep(200);

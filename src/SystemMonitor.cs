@@ -73,6 +73,7 @@ namespace UpdateService
                 {
                     Log.Error(e, "Error in WaitForShutDownSignal");
                 }
+                AcceptedSocket?.Close();
             }
             tcpListener.Stop();
 
@@ -292,9 +293,9 @@ namespace UpdateService
                         {
                             try
                             {
-                                RegistryKey killKey = Registry.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true);
-                                if (killKey != null && killKey.GetValue("StopRiApp") != null)
-                                    continue;
+                                using (RegistryKey killKey = Registry.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G", true))
+                                    if (killKey != null && killKey.GetValue("StopRiApp") != null)
+                                        continue;
                             }
                             catch
                             { }
@@ -408,7 +409,7 @@ namespace UpdateService
                 {
                     disableRiAppKey.SetValue("StopRiApp", "StopRiApp");
                 }
-                else if (disableRiAppKey != null && riAppDisabled != null)
+                else if (!disableRiApp && disableRiAppKey != null && riAppDisabled != null)
                 {
                     disableRiAppKey.DeleteValue("StopRiApp");
                 }
@@ -512,7 +513,7 @@ namespace UpdateService
         {
             _ShouldStop = true;
             if (AcceptedSocket != null)
-                AcceptedSocket.Disconnect(false);
+                AcceptedSocket.Close();
             tcpListener.Stop();
         }
 
@@ -682,7 +683,9 @@ namespace UpdateService
 
         private static string GetServiceStatus()
         {
-            string serviceStatus = Registry.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G").GetValue("LLEAPSimulatorUpdateServiceStatus", "")?.ToString();
+            string serviceStatus;
+            using (RegistryKey statusKey = Registry.LocalMachine.OpenSubKey("Software\\Zalrevel Medical\\SimMan3G"))
+                serviceStatus = statusKey.GetValue("LLEAPSimulatorUpdateServiceStatus", "")?.ToString();
             if (serviceStatus != _lastServiceStatus)
             {
                 Log.Info("Service Status: {0}", serviceStatus.ToString());

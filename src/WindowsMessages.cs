@@ -78,6 +78,8 @@ namespace UpdateService
 
         public int SearchForChildHandle()
         {
+            m_MainWindowHandle = 0;
+            m_ChildHandle = 0;
             // Find the window.
             EnumWindows(new EnumWindowsProc(this.findWindow), 0);
             if (m_MainWindowHandle == 0)

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Messaging;
 using Microsoft.Win32;
@@ -110,6 +111,27 @@ namespace UpdateService.Tests
             Assert.False(remote.SetRemoteAccess("secret"));
             Assert.Contains("Cannot set remote access without physical verification", TestHost.ServiceLog());
             Assert.DoesNotContain("net.exe", TestHost.Commands());
+
+            // verified, the password is set by net
+            ServerObject local = new ServerObject();
+            object manager = typeof(ServerObject).GetField("physicalAccessManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(local);
+            manager.GetType().GetField("verifiedAt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, (DateTime?)DateTime.Now);
+            Assert.True(local.SetRemoteAccess("secret"));
+            Assert.Contains("net.exe user administrator secret", TestHost.Commands());
+
+            // a net that refuses the password
+            string refusing = TestHost.NewFolder(), path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(refusing, "net.exe"), "#!/bin/sh\nexit 2\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(refusing, "net.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", refusing + ":" + path);
+            try
+            {
+                Assert.False(local.SetRemoteAccess("short"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]
