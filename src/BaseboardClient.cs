@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Net;
 using System.Net.Sockets;
@@ -69,12 +70,13 @@ namespace UpdateService
                 retries++;
             } while ((retries < 5) && (!isConnected) && !abortedOperations);
       
-            // After failing, the client is dropped so isConnected reports false until a new
-            // attempt.
+            // After failing, the client is closed and dropped so isConnected reports false until a
+            // new attempt.
             if (!isConnected)
             {
                 lock (connectingLock)
                 {
+                    m_TcpClient?.Close();
                     m_TcpClient = null;
                 }
             }
@@ -132,7 +134,8 @@ namespace UpdateService
             {
                 lock (connectingLock)
                 {
-                    // Any earlier TcpClient is replaced without being closed.
+                    // Any earlier TcpClient is closed and replaced.
+                    m_TcpClient?.Close();
                     m_TcpClient = new TcpClient();
                     m_Connecting = true;
                     m_AsyncResult = m_TcpClient.BeginConnect(ipadress, port, new AsyncCallback(tcpConnectionCallBack), (object)m_TcpClient);
@@ -171,6 +174,7 @@ namespace UpdateService
                     m_TcpClient.Close();
                     m_TcpClient = null;
                 }
+                m_NetworkStream = null;
             }
         }
         /// <summary>
@@ -183,10 +187,10 @@ namespace UpdateService
             {
                 m_NetworkStream.Write(output, 0, output.Length);
             }
-            catch (SocketException socketexception)
+            catch (IOException ioexception)
             {
                 Disconnect();
-                throw socketexception;
+                throw ioexception;
             }
         }
 
@@ -253,7 +257,7 @@ namespace UpdateService
             {
                 int i = 0;
                 int lastcompletepacket = 0;
-                while (i < readlength)
+                while (i < inputList.Count)
                 {
                     if (i + 2 > inputList.Count)
                     {
@@ -326,7 +330,9 @@ namespace UpdateService
             pDataPacket = null;
 
             m_NetworkStream.ReadTimeout = timeout;
-            readlength = m_NetworkStream.Read(data, 0, data.Length);
+            // A whole frame left from an earlier read is taken without reading again
+            if (inputList.Count <= 2 || inputList.Count < (inputList[0] << 8) + inputList[1])
+                readlength = m_NetworkStream.Read(data, 0, data.Length);
             for (int i = 0; i < readlength; i++)
             {
                 inputList.Add(data[i]);
@@ -365,9 +371,6 @@ namespace UpdateService
                     } else {
                         inputList.Clear();
                     }
-                    // Clears the buffer even after a valid frame, so bytes of any following frame
-                    // already received are lost.
-                    inputList.Clear();
                 }
             }
         }

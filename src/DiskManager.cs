@@ -67,6 +67,7 @@ namespace UpdateService
                     if (key != null)
                     {
                         object o = key.GetValue("RunningOnSOM");
+                        key.Close();
                         if (o != null)
                         {
                             return (o.ToString() == "1") ? true : false;
@@ -93,6 +94,7 @@ namespace UpdateService
                 {
                     key.SetValue("DisableAutoplay", 1, RegistryValueKind.DWord);
                     Log.Info("Setting DisableAutoplay to 1");
+                    key.Close();
                 }
                 else
                 {
@@ -104,6 +106,7 @@ namespace UpdateService
                 {
                     key.SetValue("DisableAutoplay", 1, RegistryValueKind.DWord);
                     Log.Info("Setting DisableAutoplay to 1");
+                    key.Close();
                 }
                 else
                 {

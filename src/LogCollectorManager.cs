@@ -37,6 +37,7 @@ namespace UpdateService
                     Process proc = Process.Start("cscript.exe", "\"" + incidentReporterPath + "\" " + "/S=manikin" + " /Z" + " /R");
                     // Waits at most 60 s. Copying goes ahead even if the script is still running.
                     proc.WaitForExit(60000);
+                    proc.Close();
 
                     // Move all zipped report files to the disk
                     string[] files = Directory.GetFiles(Path.GetTempPath() + @"\Laerdal Report Zipped");

@@ -21,7 +21,15 @@ namespace UpdateService
             if (stream.WaveFormat.Encoding != WaveFormatEncoding.Pcm &&
                 stream.WaveFormat.Encoding != WaveFormatEncoding.IeeeFloat)
             {
-                stream = WaveFormatConversionStream.CreatePcmStream(stream);
+                try
+                {
+                    stream = WaveFormatConversionStream.CreatePcmStream(stream);
+                }
+                catch
+                {
+                    stream.Dispose();
+                    throw;
+                }
                 stream = new BlockAlignReductionStream(stream);
             }
             return stream;

@@ -477,8 +477,7 @@ namespace NetworkConfig
         }
 
         /// <summary>
-        /// Exceptions from applying are discarded here, so only the missing-guid case is visible
-        /// through Errors.
+        /// Like ApplyConfig, any failure goes to Errors instead of being thrown.
         /// </summary>
         public void ApplyConfigTo(Guid? aGuid)
         {
@@ -497,8 +496,9 @@ namespace NetworkConfig
             {
                 ApplyWLANProfile(retString);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                errors.Add("Error in apply config: " + ex.ToString());
             }
             xw.Close();
             sw.Close();

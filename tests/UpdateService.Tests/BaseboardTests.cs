@@ -187,6 +187,24 @@ namespace UpdateService.Tests
             Assert.Equal(new[] { "24/43:2", "6/21:0" }, packets.Select(p => p.getClassId + "/" + p.getMsgId + ":" + p.getData.Length));
         }
 
+        [Fact]
+        public void FramesLeftFromAnEarlierReadAreTakenLater()
+        {
+            byte[] serial = Frame(new DataPacket(1, 0, 6, 21, new byte[] { 65 }).SerializePacket());
+            byte[] settings = Frame(new DataPacket(1, 0, 24, 43, new byte[] { 1, 2, 3, 4, 5, 6 }).SerializePacket());
+            boardSide.Send(serial.Concat(serial).Concat(settings).ToArray());
+            DataPacket packet = null;
+            client.ReadFromStream(2000, ref packet);
+            packet = null;
+            client.ReadFromStream(2000, ref packet);
+            Assert.Equal(21, packet.getMsgId);
+
+            boardSide.Send(serial);
+            List<DataPacket> packets = new List<DataPacket>();
+            client.ReadMultipleFromStream(2000, ref packets);
+            Assert.Equal(new[] { "24/43", "6/21" }, packets.Select(p => p.getClassId + "/" + p.getMsgId));
+        }
+
         [Theory]
         [InlineData(0x05, true)]
         [InlineData(0x11, false)]

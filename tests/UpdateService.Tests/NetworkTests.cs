@@ -74,12 +74,17 @@ namespace UpdateService.Tests
         }
 
         [Fact]
-        public void ApplyingWithoutInterfaceIsAnErrorReportedOnce()
+        public void ApplyingErrorsAreReportedOnce()
         {
             WlanData data = new WlanData(Profile);
             data.ApplyConfigTo(null);
             Assert.Equal(new[] { "Results for: UnitNet", "Did not find the WLAN interface." }, data.Errors);
             Assert.Equal(new[] { "Results for: UnitNet" }, data.Errors);
+
+            // the interface refuses a profile without a name
+            data = new WlanData(@"<WLANProfile xmlns=""http://www.microsoft.com/networking/WLAN/profile/v1"" />");
+            data.ApplyConfigTo(Guid.NewGuid());
+            Assert.Contains("Failed to set profile.", data.Errors[1]);
         }
     }
 }
