@@ -195,7 +195,6 @@ namespace UpdateService.Tests
             boardSide.Send(serial.Concat(serial).Concat(settings).ToArray());
             DataPacket packet = null;
             client.ReadFromStream(2000, ref packet);
-            packet = null;
             client.ReadFromStream(2000, ref packet);
             Assert.Equal(21, packet.getMsgId);
 
