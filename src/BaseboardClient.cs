@@ -138,7 +138,7 @@ namespace UpdateService
                     m_TcpClient?.Close();
                     m_TcpClient = new TcpClient();
                     m_Connecting = true;
-                    m_AsyncResult = m_TcpClient.BeginConnect(ipadress, port, new AsyncCallback(tcpConnectionCallBack), (object)m_TcpClient);
+                    m_AsyncResult = m_TcpClient.BeginConnect(ipadress, port, new AsyncCallback(tcpConnectionCallBack), m_TcpClient);
                 }
                 Thread.Sleep(1000);
             }
@@ -327,7 +327,6 @@ namespace UpdateService
             byte[] data = new byte[1024];
             pDataPacket = null;
             int readlength = 0;
-            pDataPacket = null;
 
             m_NetworkStream.ReadTimeout = timeout;
             // A whole frame left from an earlier read is taken without reading again
@@ -356,7 +355,7 @@ namespace UpdateService
                         data[i] = inputList[2 + i];
                     }
 
-                    ushort shouldBeLength = (ushort)((ushort)(inputList[length - 2] << 8) + (ushort)inputList[length - 1]);
+                    ushort shouldBeLength = (ushort)((inputList[length - 2] << 8) + inputList[length - 1]);
                     if (shouldBeLength == length)
                     {
                         inputList.RemoveRange(0, length);

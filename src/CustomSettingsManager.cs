@@ -57,7 +57,7 @@ namespace UpdateService
                         BaseboardClient.Instance.ReadMultipleFromStream(2500, ref packets);
                         foreach( DataPacket packet in packets)
                         {
-                            if (packet.getClassId == 24 && packet.getMsgId == (byte)43)
+                            if (packet.getClassId == 24 && packet.getMsgId == 43)
                             {
                                 dataPacket = packet;
                                 break;

@@ -244,7 +244,7 @@ namespace UpdateService
 			DataPacket serialpaket = null;
 			if(bclient.isConnected)
 			{
-				serialpaket = new DataPacket((byte)1, 0,(byte)6, (byte)20, Encoding.ASCII.GetBytes("") );
+				serialpaket = new DataPacket(1, 0, 6, 20, Encoding.ASCII.GetBytes("") );
 				bclient.WriteToStream(serialpaket);
 			} else {
 				throw new Exception("No connection to baseboard");

@@ -597,10 +597,10 @@ namespace UpdateService
                 string status = GetServiceStatus();
                 if (status != null)
                 {
-                    if (status.ToString().Equals("reboot", StringComparison.InvariantCultureIgnoreCase) ||
-                        status.ToString().Equals("reboot_into_protected", StringComparison.InvariantCultureIgnoreCase) ||
-                        status.ToString().Equals("reboot_into_update", StringComparison.InvariantCultureIgnoreCase) ||
-                        status.ToString().Equals("commit_and_reboot_into_protected", StringComparison.InvariantCultureIgnoreCase))
+                    if (status.Equals("reboot", StringComparison.InvariantCultureIgnoreCase) ||
+                        status.Equals("reboot_into_protected", StringComparison.InvariantCultureIgnoreCase) ||
+                        status.Equals("reboot_into_update", StringComparison.InvariantCultureIgnoreCase) ||
+                        status.Equals("commit_and_reboot_into_protected", StringComparison.InvariantCultureIgnoreCase))
                     {
                         Log.Info("Reboot Requested");
                         return true;
@@ -620,7 +620,7 @@ namespace UpdateService
             try
             {
                 string status = GetServiceStatus();
-                if (status != null && status.ToString().Equals("restart", StringComparison.InvariantCultureIgnoreCase))
+                if (status != null && status.Equals("restart", StringComparison.InvariantCultureIgnoreCase))
                 {
                     Log.Info("Found restart. Restarting LLEAPSUS");
                     try
@@ -688,7 +688,7 @@ namespace UpdateService
                 serviceStatus = statusKey.GetValue("LLEAPSimulatorUpdateServiceStatus", "")?.ToString();
             if (serviceStatus != _lastServiceStatus)
             {
-                Log.Info("Service Status: {0}", serviceStatus.ToString());
+                Log.Info("Service Status: {0}", serviceStatus);
             }
 
             _lastServiceStatus = serviceStatus;

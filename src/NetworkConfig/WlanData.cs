@@ -338,7 +338,6 @@ namespace NetworkConfig
             checkReturnCode(WlanOpenHandle(1, IntPtr.Zero, out negotiatedVersion, out clientHandle), "Could not get handle to NativeWIFI");
 
             IntPtr wlanInterfaceList = IntPtr.Zero;
-            wlanInterfaceList = IntPtr.Zero;
             try
             {
                 checkReturnCode(WlanGetProfileList(clientHandle, wlanGuid, IntPtr.Zero, out wlanInterfaceList), "Failed to get list of WLAN profiles");
@@ -594,7 +593,7 @@ namespace NetworkConfig
                     string guidDescr = System.Text.UnicodeEncoding.Unicode.GetString(guidBytes);
                     if (guidDescr.Contains(aCaption))
                     {
-                        retGuid = (Guid?)interfaceGuid;
+                        retGuid = interfaceGuid;
                         break;
                     }
                 }
