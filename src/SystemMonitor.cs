@@ -137,7 +137,7 @@ namespace UpdateService
                                     serializedPacket = somBoardPacket.SerializePacket();
 
                                     length = (ushort)(serializedPacket.Length + 4); //4 bytes checksum
-                                    byte[] toSend = new byte[length + 15];
+                                    byte[] toSend = new byte[length + headerCode.Length];
                                     headerCode.CopyTo(toSend, 0);
                                     toSend[headerCode.Length] = (byte)((length & 0xFF00) >> 8);
                                     toSend[headerCode.Length + 1] = (byte)(length & 0xFF);

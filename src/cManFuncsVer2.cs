@@ -6,7 +6,7 @@ namespace UpdateService
     {
         public ushort Len()
         {
-            return 6;
+            return len;
         }
 
         public byte[] Serialize()

@@ -569,9 +569,8 @@ namespace NetworkConfig
  
                 for (int i = 0; i < numWifiAdapters; i++)
                 {
-                    // 523 + 4 + 4 + 1 equals 532, the same entry size as sizeBusEnty; entry 1's
-                    // guid is at offset 540.
-                    int offsetIndex = listStartIndex + i * (523 + 4 + 4 + 1);
+                    // Entry 1's guid is at offset 540.
+                    int offsetIndex = listStartIndex + i * sizeBusEnty;
                     Guid interfaceGuid = new Guid(Marshal.ReadInt32(nwBusList, offsetIndex),              //Int
                                       Marshal.ReadInt16(nwBusList, offsetIndex +  4),           //Short
                                       Marshal.ReadInt16(nwBusList, offsetIndex +  6),
