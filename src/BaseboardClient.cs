@@ -273,12 +273,12 @@ namespace UpdateService
                         inputList.Clear();
                         return;
                     }
-                    ushort crc = (ushort)(inputList[i + length - 2] << 8);
-                    crc += inputList[i + length - 1];
+                    ushort shouldBeLength = (ushort)(inputList[i + length - 2] << 8);
+                    shouldBeLength += inputList[i + length - 1];
                     i += 2;
                     // The trailing two bytes must repeat the leading length; this is the only
                     // integrity check.
-                    if (crc == length)
+                    if (shouldBeLength == length)
                     {
                         while (i < (length + lastcompletepacket-2))
                         {

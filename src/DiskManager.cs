@@ -25,9 +25,9 @@ namespace UpdateService
             {
                 bool isCommandLine = false;
                 string[] cmdLineArgList = Environment.GetCommandLineArgs();
-                foreach (string program in cmdLineArgList)
+                foreach (string arg in cmdLineArgList)
                 {
-                    if ("-cl" == program)
+                    if ("-cl" == arg)
                     {
                         isCommandLine = true;
                     }
@@ -42,9 +42,9 @@ namespace UpdateService
             {
                 bool acceptAnyOS = false;
                 string[] cmdLineArgList = Environment.GetCommandLineArgs();
-                foreach (string program in cmdLineArgList)
+                foreach (string arg in cmdLineArgList)
                 {
-                    if ("-disksAcceptAnyOS" == program)
+                    if ("-disksAcceptAnyOS" == arg)
                     {
                         acceptAnyOS = true;
                     }

@@ -380,8 +380,8 @@ namespace UpdateService
 					Thread.Sleep(3000);
 				}
 
-				MainBoard mainboound = new MainBoard(m_IPAdress, m_MainPort, m_ServicePort, m_BootLoaderPort, true);
-				mainboound.Reboot();
+				MainBoard mainBoard = new MainBoard(m_IPAdress, m_MainPort, m_ServicePort, m_BootLoaderPort, true);
+				mainBoard.Reboot();
 			}
 			catch (Exception ex)
 			{

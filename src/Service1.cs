@@ -143,8 +143,8 @@ namespace UpdateService
 
 						SystemMonitor.CheckForRestartLLEAPSUSCommands();
                     
-						Process[] me = Process.GetProcessesByName("LLEAPSimulatorUpdateService");
-						if(me == null || me.Length == 0)
+						Process[] updateServiceProcesses = Process.GetProcessesByName("LLEAPSimulatorUpdateService");
+						if(updateServiceProcesses == null || updateServiceProcesses.Length == 0)
 						{
 							Thread.Sleep(500);
 							continue;

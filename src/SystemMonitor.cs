@@ -86,19 +86,19 @@ namespace UpdateService
             Log.Info("Received message on reboot port");
             NotifyPropertyChanged("AcceptedConnection");
             int noOfBytes;
-            byte[] m = new byte[1024];
+            byte[] buffer = new byte[1024];
 
             List<byte> list = new List<byte>();
             while (!_ShouldStop && AcceptedSocket.Connected)
             {
-                noOfBytes = AcceptedSocket.Receive(m);//blocking until shutdown arrives
+                noOfBytes = AcceptedSocket.Receive(buffer);//blocking until shutdown arrives
                 if (noOfBytes == 0)
                 {
                     NotifyPropertyChanged("AbortedConnection");
                     return false;
                 }
                 for (int i = 0; i < noOfBytes; i++)
-                    list.Add(m[i]);
+                    list.Add(buffer[i]);
 
                 if (2 < list.Count)
                 {

@@ -14,9 +14,9 @@ namespace UpdateService
 
         public enum Messages                 // All messages to send down herre
         {
-            WM_COMMAND = 0x112,
+            WM_SYSCOMMAND = 0x112,
             WM_USER = 0x0400,
-            WM_CLOSE = 0xF060,
+            SC_CLOSE = 0xF060,
             BM_CLICK = 0x00F5,
             PBM_GETRANGE = WM_USER + 7,
             PBM_GETPOS = WM_USER + 8

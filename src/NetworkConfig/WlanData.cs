@@ -337,19 +337,19 @@ namespace NetworkConfig
             // block, so nothing needs freeing.
             checkReturnCode(WlanOpenHandle(1, IntPtr.Zero, out negotiatedVersion, out clientHandle), "Could not get handle to NativeWIFI");
 
-            IntPtr wlanInterfaceList = IntPtr.Zero;
+            IntPtr profileList = IntPtr.Zero;
             try
             {
-                checkReturnCode(WlanGetProfileList(clientHandle, wlanGuid, IntPtr.Zero, out wlanInterfaceList), "Failed to get list of WLAN profiles");
+                checkReturnCode(WlanGetProfileList(clientHandle, wlanGuid, IntPtr.Zero, out profileList), "Failed to get list of WLAN profiles");
 
-                WlanProfileInfoListHeader header = (WlanProfileInfoListHeader)Marshal.PtrToStructure(wlanInterfaceList,
+                WlanProfileInfoListHeader header = (WlanProfileInfoListHeader)Marshal.PtrToStructure(profileList,
                                 typeof(WlanProfileInfoListHeader));
 
                 // create a managed copy
                 WlanProfileInfo[] profInfoArray = new WlanProfileInfo[header.numberOfItems];
                 // Entries start right after the 8-byte header, e.g. entry 0 at base+8 and entry 1
                 // at base+8+SizeOf(WlanProfileInfo).
-                Int64 offset = wlanInterfaceList.ToInt64() + Marshal.SizeOf(header);
+                Int64 offset = profileList.ToInt64() + Marshal.SizeOf(header);
                 
                 for (int i = 0; i < header.numberOfItems; i++)
                 {
@@ -368,7 +368,7 @@ namespace NetworkConfig
             }
             finally
             {
-                WlanFreeMemory(wlanInterfaceList);  // Free memory
+                WlanFreeMemory(profileList);  // Free memory
                 WlanCloseHandle(clientHandle, IntPtr.Zero);
             }
 
@@ -565,12 +565,12 @@ namespace NetworkConfig
                 int listStartIndex = 8;
                 // Each entry is 532 bytes: a 16-byte guid, 512 bytes of UTF-16 description and a
                 // 4-byte state.
-                int sizeBusEnty = 532;
+                int sizeBusEntry = 532;
  
                 for (int i = 0; i < numWifiAdapters; i++)
                 {
                     // Entry 1's guid is at offset 540.
-                    int offsetIndex = listStartIndex + i * sizeBusEnty;
+                    int offsetIndex = listStartIndex + i * sizeBusEntry;
                     Guid interfaceGuid = new Guid(Marshal.ReadInt32(nwBusList, offsetIndex),              //Int
                                       Marshal.ReadInt16(nwBusList, offsetIndex +  4),           //Short
                                       Marshal.ReadInt16(nwBusList, offsetIndex +  6),
@@ -585,11 +585,11 @@ namespace NetworkConfig
 
                     // The 512-byte description holds 256 UTF-16 characters, padded with nulls, so
                     // Contains matches a substring only.
-                    byte[] guidBytes = new byte[512];
-                    for (int j = 0; j < guidBytes.Length; j++)
-                    { guidBytes[j] = Marshal.ReadByte(nwBusList, listStartIndex + 16 + i * sizeBusEnty + j); }
+                    byte[] descriptionBytes = new byte[512];
+                    for (int j = 0; j < descriptionBytes.Length; j++)
+                    { descriptionBytes[j] = Marshal.ReadByte(nwBusList, listStartIndex + 16 + i * sizeBusEntry + j); }
 
-                    string guidDescr = System.Text.UnicodeEncoding.Unicode.GetString(guidBytes);
+                    string guidDescr = System.Text.UnicodeEncoding.Unicode.GetString(descriptionBytes);
                     if (guidDescr.Contains(aCaption))
                     {
                         retGuid = interfaceGuid;
