@@ -587,7 +587,7 @@ namespace NetworkConfig
                     // Contains matches a substring only.
                     byte[] descriptionBytes = new byte[512];
                     for (int j = 0; j < descriptionBytes.Length; j++)
-                    { descriptionBytes[j] = Marshal.ReadByte(nwBusList, listStartIndex + 16 + i * sizeBusEntry + j); }
+                    { descriptionBytes[j] = Marshal.ReadByte(nwBusList, offsetIndex + 16 + j); }
 
                     string guidDescr = System.Text.UnicodeEncoding.Unicode.GetString(descriptionBytes);
                     if (guidDescr.Contains(aCaption))
